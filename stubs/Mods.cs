@@ -1,7 +1,9 @@
 // Stand-ins for the six optional mods that ProfileFixes repairs, each a plugin with the GUID and
 // version that the plugin checks, doing its plain work on the members that the plugin patches.
+// Those members are kept out of line, so that every caller goes through the patch.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -29,6 +31,7 @@ namespace LevelScaling.Patches
         public const float GrabForceScale = 1.5f;
 
         /// <summary>Scales the enemy's grab force; it expects every enemy to have one.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AwakeP(ref EnemyRigidbody __instance)
         {
             GrabForce grabForce = __instance.grabForceNeeded;
@@ -41,6 +44,7 @@ namespace LevelScaling.Patches
         public const int ScaledMaxHealth = 150;
 
         /// <summary>Scales the local player's health; it expects a local avatar.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UpdateP(ref PlayerHealth __instance)
         {
             if (PlayerAvatar.instance.gameObject == __instance.gameObject) __instance.maxHealth = ScaledMaxHealth;
@@ -54,6 +58,7 @@ namespace REPO_All_Shop_Items_in_Level
     public class AllShopItemsPlugin : BaseUnityPlugin
     {
         /// <summary>Places a random shop item in the volume unless the volume was used already.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool RandomItemSpawn(ValuableVolume volume)
         {
             if (volume.GetComponent<UsedVolumeTracker>()) return false;
@@ -72,10 +77,13 @@ namespace ShopPlus
     public class ShopPlusPlugin : BaseUnityPlugin
     {
         /// <summary>Items that share a key share one stock count.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetSpecialShopItemLimitKey(Item item) => "item:" + item.name;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsGroundPackItemCandidate(Item item) => item.maxAmountInShop > 0;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryApplyShopPlusItemLimitOverride(Item item, int limit, int maximum)
         {
             item.maxAmountInShop = Mathf.Min(limit, maximum);
@@ -105,6 +113,7 @@ namespace LateJoinPlus.Client
         public static int EstimatesMade;
 
         /// <summary>Runs every frame and estimates the level's modules for players who join late.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Tick() => EstimatesMade++;
     }
 }
@@ -130,6 +139,7 @@ namespace RepoSteamNetworking.Networking
         public readonly Dictionary<ulong, int> _steamIdSteamUserConnectionLut = new Dictionary<ulong, int>();
 
         /// <summary>Drops the connection from the list; the lookup tables keep their indexes.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveSteamUserConnection(SteamUserConnection connection) => _steamUserConnections.Remove(connection);
     }
 }
@@ -140,6 +150,7 @@ namespace TFS_Mimics
     public class TFS_Mimics : BaseUnityPlugin
     {
         /// <summary>PCM16: each sample scaled by 32767, two bytes in the machine's order.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] ConvertFloatArrayToByteArray(float[] samples)
         {
             List<byte> bytes = new List<byte>();
