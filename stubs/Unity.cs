@@ -33,23 +33,18 @@ namespace UnityEngine
             return copy;
         }
 
+        /// <summary>Copies an asset that is not a GameObject.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject gameObject) return (T)(Object)Instantiate(gameObject, null, false);
             T copy = (T)original.MemberwiseClone();
             copy.name = original.name + "(Clone)";
             return copy;
         }
 
+        /// <summary>Destroys a GameObject with its children and components.</summary>
         public static void DestroyImmediate(Object target)
         {
-            if (target is Component component && target is not Transform)
-            {
-                component.destroyed = true;
-                component.gameObject.components.Remove(component);
-                return;
-            }
-            GameObject gameObject = target as GameObject ?? ((Component)target).gameObject;
+            GameObject gameObject = (GameObject)target;
             gameObject.transform.SetParent(null, false);
             foreach (Transform child in gameObject.transform.GetComponentsInChildren<Transform>(true))
             {
@@ -262,7 +257,7 @@ namespace UnityEngine
         internal List<Transform> children = new List<Transform>();
         internal Transform parentTransform;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
