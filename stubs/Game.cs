@@ -37,12 +37,11 @@ public class RunManager : MonoBehaviour
 public class GameManager : MonoBehaviour
 {
     public static GameManager instance;
-    /// <summary>0 for single player, 1 for multiplayer.</summary>
-    public int gameMode;
 
     private void Awake() => instance = this;
 
-    public static bool Multiplayer() => instance && instance.gameMode == 1;
+    /// <summary>A game in a Photon room is multiplayer; any other is single player.</summary>
+    public static bool Multiplayer() => PhotonNetwork.InRoom;
 }
 
 public class Module : MonoBehaviour

@@ -72,7 +72,6 @@ internal static class Game
     /// <summary>Joins a room whose master client is actor 1, as that host or as client actor 2.</summary>
     public static void Multiplayer(bool host)
     {
-        GameManager.instance.gameMode = 1;
         PhotonNetwork.InRoom = true;
         PhotonNetwork.IsMasterClient = host;
         PhotonNetwork.MasterClient = new Player(1, "Host", host);
