@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using HarmonyLib;
 using IXVARO.REPO;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 

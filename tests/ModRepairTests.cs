@@ -7,7 +7,6 @@ using HarmonyLib;
 using LateJoinPlus.Client;
 using REPO_All_Shop_Items_in_Level;
 using RepoSteamNetworking.Networking;
-using UnityEngine;
 using Xunit;
 
 public class ModRepairTests
