@@ -1152,11 +1152,11 @@ namespace IXVARO.REPO
         /// </summary>
         private static void ShiftConnectionIndexes<TKey>(Dictionary<TKey, int> lookup, int removedIndex)
         {
-            foreach (TKey steamId in new List<TKey>(lookup.Keys))
+            foreach (TKey key in new List<TKey>(lookup.Keys))
             {
-                int index = lookup[steamId];
-                if (index == removedIndex) lookup.Remove(steamId);
-                else if (index > removedIndex) lookup[steamId] = index - 1;
+                int index = lookup[key];
+                if (index == removedIndex) lookup.Remove(key);
+                else if (index > removedIndex) lookup[key] = index - 1;
             }
         }
 
@@ -1202,7 +1202,7 @@ namespace IXVARO.REPO
         private static IEnumerable<CodeInstruction> TranslateEnemyPrompt(IEnumerable<CodeInstruction> instructions)
         {
             FieldInfo nameField = AccessTools.Field(typeof(EnemyParent), "enemyName");
-            MethodInfo translate = AccessTools.Method(typeof(ProfileFixes), nameof(WesleyEnemyLabel));
+            MethodInfo translate = AccessTools.Method(typeof(ProfileFixes), nameof(TranslateEnemyName));
             bool found = false;
             foreach (CodeInstruction code in instructions)
             {
@@ -1218,7 +1218,7 @@ namespace IXVARO.REPO
             if (!found) log.LogWarning("The enemy grab prompt has changed. Spanish enemy names were not installed.");
         }
 
-        private static string WesleyEnemyLabel(string name)
+        private static string TranslateEnemyName(string name)
         {
             // Null and unknown names pass through unchanged.
             return name != null && SpanishEnemies.TryGetValue(name, out string spanish) &&
