@@ -359,7 +359,7 @@ namespace IXVARO.REPO
             // up, the host or single player runs it, and the enemy was still alive.
             __state = rewardPlugin && round && round == rewardRound && points(round) > 0 &&
                       recordedExtractions >= points(round) && pointsCompleted(round) >= points(round) &&
-                      paidThousands < extractedThousands / 4 &&
+                      paidThousands < extractedThousands / HaulDivisor &&
                       SemiFunc.RunIsLevel() && SemiFunc.IsMasterClientOrSingleplayer() &&
                       !enemyDead(__instance) && !enemyDying(__instance);
         }
@@ -389,7 +389,7 @@ namespace IXVARO.REPO
             // The round budget is a quarter of all extracted hauls minus what was already paid.
             // For example, hauls of 30 and 13 give 43 / 4 = 10. The payout is also limited so that
             // current + thousands cannot exceed int.MaxValue.
-            long remainingRoundBudget = extractedThousands / 4 - paidThousands;
+            long remainingRoundBudget = extractedThousands / HaulDivisor - paidThousands;
             int thousands = (int)System.Math.Min(reward,
                 System.Math.Min(remainingRoundBudget, (long)int.MaxValue - current));
             // If the stat store does not report the new total, nothing is counted, marked as
@@ -399,7 +399,7 @@ namespace IXVARO.REPO
             rewardedPrefabs.Add(prefab);
             if (CurrencyUI.instance) CurrencyUI.instance.FetchCurrency();
             string enemy = GetBountyName(parent);
-            log.LogInfo($"Bounty paid: {enemy} +{thousands}K ({paidThousands}/{extractedThousands / 4}K).");
+            log.LogInfo($"Bounty paid: {enemy} +{thousands}K ({paidThousands}/{extractedThousands / HaulDivisor}K).");
             rewardPlugin.ShowBounty(enemy, thousands);
             if (SemiFunc.IsMultiplayer() && rewardPlugin.bountyEvent != null)
             {
