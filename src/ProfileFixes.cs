@@ -914,11 +914,11 @@ namespace IXVARO.REPO
                     !expanded[crystalsIndex + 2].LoadsField(energyPerCrystal) ||
                     !expanded[crystalsIndex + 5].LoadsField(maxCrystals) ||
                     !expanded[crystalsIndex + 9].LoadsField(energyPerCrystal) ||
-                    !expanded[crystalsIndex + EnergyPerPurchase].Calls(roundToInt) ||
+                    !expanded[crystalsIndex + 12].Calls(roundToInt) ||
                     expanded[crystalsIndex + 13].opcode != OpCodes.Stloc_1)
                     throw new System.InvalidOperationException("Could not find the station's purchase-based load cap.");
 
-                // The fourteen instructions from the ldarg_0 before the chargeInt load through the
+                // The fourteen instructions from the ldarg_0 before the chargeInt load up to the
                 // store to local 1 collapse into one constant. Every start therefore loads
                 // TruckChargeCapacity (200) instead of the purchase-based amount, and the removed
                 // ldarg_0's labels move onto the constant so branches still land here.
