@@ -74,9 +74,9 @@ namespace IXVARO.REPO
         private CanvasGroup noticeGroup;
         private Coroutine noticeExpiry;
         private static ManualLogSource log;
-        private static System.Type usedVolumeMarker;
+        private static Type usedVolumeMarker;
         static readonly Dictionary<string, string> SpanishUpgrades =
-            new Dictionary<string, string>(System.StringComparer.Ordinal)
+            new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["playerUpgradeArmor"] = "Blindaje",
                 ["playerUpgradeOvercharge"] = "Sobrecarga",
@@ -88,7 +88,7 @@ namespace IXVARO.REPO
                 ["playerUpgradePingInfo"] = "Información de marcas"
             };
         static readonly Dictionary<string, string> SpanishShopNames =
-            new Dictionary<string, string>(System.StringComparer.Ordinal)
+            new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["Armor Upgrade"] = "Mejora de blindaje",
                 ["Overcharge Upgrade"] = "Mejora de sobrecarga",
@@ -100,7 +100,7 @@ namespace IXVARO.REPO
                 ["Ping Info"] = "Información de marcas"
             };
         static readonly Dictionary<string, string> SpanishEnemies =
-            new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Gusher"] = "Géiser",
                 ["Roaster"] = "Incinerador",
@@ -113,7 +113,7 @@ namespace IXVARO.REPO
         /// <summary>
         /// This dictionary is also given to StatsUI as its upgrade dictionary.
         /// </summary>
-        static readonly Dictionary<string, int> displayedUpgrades = new Dictionary<string, int>(System.StringComparer.Ordinal);
+        static readonly Dictionary<string, int> displayedUpgrades = new Dictionary<string, int>(StringComparer.Ordinal);
         /// <summary>
         /// These buffers are reused on every poll to avoid allocation.
         /// </summary>
@@ -291,7 +291,7 @@ namespace IXVARO.REPO
                 SceneManager.activeSceneChanged += ClearBountyScene;
                 log.LogInfo("Post-extraction bounties and departure notices registered.");
             }
-            catch (System.Exception exception)
+            catch (Exception exception)
             {
                 harmony.UnpatchSelf();
                 log.LogError($"Post-extraction rewards could not be installed: {exception}");
@@ -315,7 +315,7 @@ namespace IXVARO.REPO
             MethodInfo complete = AccessTools.DeclaredMethod(typeof(RoundDirector), nameof(RoundDirector.ExtractionCompleted));
             MethodInfo record = AccessTools.DeclaredMethod(typeof(ProfileFixes), nameof(RecordPaidExtraction));
             List<CodeInstruction> list = instructions.ToList();
-            if (list.Count(instruction => instruction.Calls(complete)) != 1) throw new System.InvalidOperationException("The paid-extraction call site changed.");
+            if (list.Count(instruction => instruction.Calls(complete)) != 1) throw new InvalidOperationException("The paid-extraction call site changed.");
             foreach (CodeInstruction instruction in list)
             {
                 yield return instruction;
@@ -348,7 +348,7 @@ namespace IXVARO.REPO
             int completed = pointsCompleted(round);
             if (completed != recordedExtractions + 1) return;
             recordedExtractions = completed;
-            extractedThousands += System.Math.Max(0, extractionHaul(extraction));
+            extractedThousands += Math.Max(0, extractionHaul(extraction));
         }
 
         private static void BeforeBountyDeath(EnemyHealth __instance, out bool __state)
@@ -376,22 +376,22 @@ namespace IXVARO.REPO
             string prefab = parent.gameObject.name;
             // "(Clone)" is 7 characters. Removing it lets instances and prefabs share one
             // repeat-tracking key.
-            if (prefab.EndsWith("(Clone)", System.StringComparison.Ordinal)) prefab = prefab.Substring(0, prefab.Length - 7);
+            if (prefab.EndsWith("(Clone)", StringComparison.Ordinal)) prefab = prefab.Substring(0, prefab.Length - 7);
             int firstReward = rewardPlugin.FirstBounty(prefab, enemyDifficulty(parent));
             int reward = firstReward;
             // Repeat kills of the same prefab pay a percentage, rounded down but at least 1 unless
             // the percentage is 0. For example, 5 at 50% pays 2, and 1 at 50% pays 1.
             if (firstReward > 0 && rewardedPrefabs.Contains(prefab))
                 reward = rewardPlugin.repeatPercentage.Value == 0 ? 0 :
-                    System.Math.Max(1, firstReward * rewardPlugin.repeatPercentage.Value / 100);
+                    Math.Max(1, firstReward * rewardPlugin.repeatPercentage.Value / 100);
 
             int current = SemiFunc.StatGetRunCurrency();
             // The round budget is a quarter of all extracted hauls minus what was already paid.
             // For example, hauls of 30 and 13 give 43 / 4 = 10. The payout is also limited so that
             // current + thousands cannot exceed int.MaxValue.
             long remainingRoundBudget = extractedThousands / HaulDivisor - paidThousands;
-            int thousands = (int)System.Math.Min(reward,
-                System.Math.Min(remainingRoundBudget, (long)int.MaxValue - current));
+            int thousands = (int)Math.Min(reward,
+                Math.Min(remainingRoundBudget, (long)int.MaxValue - current));
             // If the stat store does not report the new total, nothing is counted, marked as
             // rewarded, shown or sent.
             if (thousands <= 0 || SemiFunc.StatSetRunCurrency(current + thousands) != current + thousands) return;
@@ -470,7 +470,7 @@ namespace IXVARO.REPO
         private static string LimitNoticeName(string name, string fallback)
         {
             if (string.IsNullOrWhiteSpace(name)) return fallback;
-            return name.Substring(0, System.Math.Min(name.Length, 48))
+            return name.Substring(0, Math.Min(name.Length, 48))
                 .Replace('\r', ' ').Replace('\n', ' ').Replace('<', '‹').Replace('>', '›');
         }
 
@@ -551,7 +551,7 @@ namespace IXVARO.REPO
                 // The coroutine waits until the oldest notice expires, then removes every notice
                 // whose time has passed. Unscaled time keeps this working while the game is paused
                 // or slowed.
-                yield return new WaitForSecondsRealtime(System.Math.Max(0,
+                yield return new WaitForSecondsRealtime(Math.Max(0,
                     notices[0].Until - Time.realtimeSinceStartup));
                 notices.RemoveAll(notice => notice.Until <= Time.realtimeSinceStartup);
                 RenderNotices();
@@ -617,7 +617,7 @@ namespace IXVARO.REPO
 
                 harmony.Patch(target,
                     transpiler: new HarmonyMethod(typeof(ProfileFixes), nameof(GuardMissingGrabForce)));
-                base.Logger.LogInfo("LevelScaling GrabForce guard installed.");
+                Logger.LogInfo("LevelScaling GrabForce guard installed.");
                 InstallLevelScalingHealthGuard(harmony);
             }
         }
@@ -701,8 +701,8 @@ namespace IXVARO.REPO
         {
             if (!__0 || __0.name != "Item Power Crystal" || !SemiFunc.RunIsShop() || !StatsManager.instance) return;
             int purchased = StatsManager.instance.GetItemPurchased(__0);
-            __0.maxAmountInShop = (int)System.Math.Min(int.MaxValue,
-                (long)__0.maxAmountInShop + System.Math.Max(0, purchased));
+            __0.maxAmountInShop = (int)Math.Min(int.MaxValue,
+                (long)__0.maxAmountInShop + Math.Max(0, purchased));
         }
 
         private static bool IsLeafBlower(Item item)
@@ -800,7 +800,7 @@ namespace IXVARO.REPO
                 }
                 log.LogInfo($"Truck charge reserve installed: {TruckChargeCapacity} energy, {EnergyPerPurchase} per purchased crystal.");
             }
-            catch (System.Exception exception)
+            catch (Exception exception)
             {
                 foreach (MethodBase native in appliedOverrides)
                     overrides.Unpatch(native, HarmonyPatchType.Transpiler, overrides.Id);
@@ -875,7 +875,7 @@ namespace IXVARO.REPO
                 __originalMethod.Name == "ChargingStationSegmentChangedRPC" ||
                 __originalMethod.Name == nameof(ChargingStation.CrystalsItShouldHave) ? 1 : 2;
             if (replaced != expected)
-                throw new System.InvalidOperationException($"Expected {expected} charge constants in {__originalMethod.Name}, found {replaced}.");
+                throw new InvalidOperationException($"Expected {expected} charge constants in {__originalMethod.Name}, found {replaced}.");
 
             // Each purchased crystal adds EnergyPerPurchase instead of the native gain.
             if (__originalMethod.DeclaringType == typeof(ExtractionPoint))
@@ -886,7 +886,7 @@ namespace IXVARO.REPO
                                                                Equals(code.operand, (sbyte)17));
                 if (additionIndex < 1 || additionIndex + 1 >= expanded.Count ||
                     expanded[additionIndex + 1].opcode != OpCodes.Add)
-                    throw new System.InvalidOperationException($"Could not find the native crystal gain in {__originalMethod.Name}.");
+                    throw new InvalidOperationException($"Could not find the native crystal gain in {__originalMethod.Name}.");
                 expanded[additionIndex].operand = (sbyte)EnergyPerPurchase;
             }
 
@@ -900,7 +900,7 @@ namespace IXVARO.REPO
                 if (costIndex < 3 || expanded[costIndex - 1].opcode != OpCodes.Div ||
                     expanded[costIndex - 2].opcode != OpCodes.Ldc_R4 ||
                     !Equals(expanded[costIndex - 2].operand, 200f))
-                    throw new System.InvalidOperationException("Could not find the station's normalized battery cost.");
+                    throw new InvalidOperationException("Could not find the station's normalized battery cost.");
 
                 FieldInfo chargeTotal = AccessTools.Field(typeof(ChargingStation), "chargeTotal");
                 FieldInfo energyPerCrystal = AccessTools.Field(typeof(ChargingStation), "energyPerCrystal");
@@ -916,7 +916,7 @@ namespace IXVARO.REPO
                     !expanded[crystalsIndex + 9].LoadsField(energyPerCrystal) ||
                     !expanded[crystalsIndex + 12].Calls(roundToInt) ||
                     expanded[crystalsIndex + 13].opcode != OpCodes.Stloc_1)
-                    throw new System.InvalidOperationException("Could not find the station's purchase-based load cap.");
+                    throw new InvalidOperationException("Could not find the station's purchase-based load cap.");
 
                 // The fourteen instructions from the ldarg_0 before the chargeInt load up to the
                 // store to local 1 collapse into one constant. Every start therefore loads
@@ -937,7 +937,7 @@ namespace IXVARO.REPO
                 if (trimIndex < 1 || trimIndex + 3 >= expanded.Count ||
                     expanded[trimIndex - 1].opcode != OpCodes.Ldarg_0 ||
                     !expanded[trimIndex + 3].LoadsField(energyPerCrystal))
-                    throw new System.InvalidOperationException("Could not find the station's initial crystal trimming.");
+                    throw new InvalidOperationException("Could not find the station's initial crystal trimming.");
                 CodeInstruction station = new CodeInstruction(OpCodes.Ldarg_0);
                 station.MoveLabelsFrom(expanded[trimIndex - 1]);
                 expanded.InsertRange(trimIndex - 1, new[]
@@ -961,10 +961,9 @@ namespace IXVARO.REPO
             if (!Chainloader.PluginInfos.TryGetValue("REPO_All_Shop_Items_in_Level", out PluginInfo info))
                 return;
             Type pluginType = info.Instance.GetType();
-            Type marker = pluginType.Assembly.GetType(
+            usedVolumeMarker = pluginType.Assembly.GetType(
                 "REPO_All_Shop_Items_in_Level.UsedVolumeTracker",
                 true);
-            usedVolumeMarker = marker;
 
             MethodInfo patchedSpawn = AccessTools.Method(typeof(ValuableDirector), "SpawnCosmeticWorldObject");
             harmony.Patch(patchedSpawn,
@@ -1028,7 +1027,7 @@ namespace IXVARO.REPO
                 code[localGuard - 2].opcode != OpCodes.Ret ||
                 !(code[localGuard - 3].operand is Label hostPath) ||
                 !code[localGuard - 1].labels.Contains(hostPath))
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "Could not find the local cosmetic-box position check after host validation.");
 
             CodeInstruction senderCheck = new CodeInstruction(OpCodes.Call,
@@ -1065,7 +1064,7 @@ namespace IXVARO.REPO
                 fieldIndex + 2 >= code.Count ||
                 code[fieldIndex + 1].opcode != OpCodes.Stloc_0)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "LevelScaling changed its GrabForce patch. Review the guard against the installed version.");
             }
 
@@ -1163,7 +1162,7 @@ namespace IXVARO.REPO
         private static void InstallSpanishLabels(Harmony harmony)
         {
             MethodInfo source = AccessTools.Method(typeof(StatsUI), "GetUpgradeDisplayName");
-            upgradeDisplayName = AccessTools.MethodDelegate<System.Func<string, string>>(source);
+            upgradeDisplayName = AccessTools.MethodDelegate<Func<string, string>>(source);
             statsDictionaries = AccessTools.FieldRefAccess<StatsManager, SortedDictionary<string, Dictionary<string, int>>>("dictionaryOfDictionaries");
             playerSteamId = AccessTools.FieldRefAccess<PlayerController, string>("playerSteamID");
             harmony.Patch(source, postfix: new HarmonyMethod(typeof(ProfileFixes), nameof(TranslateUpgradeName)));
@@ -1234,8 +1233,8 @@ namespace IXVARO.REPO
 
         private static bool IsSpanish(string locale)
         {
-            return locale.Equals("es", System.StringComparison.OrdinalIgnoreCase) ||
-                locale.StartsWith("es-", System.StringComparison.OrdinalIgnoreCase);
+            return locale.Equals("es", StringComparison.OrdinalIgnoreCase) ||
+                locale.StartsWith("es-", StringComparison.OrdinalIgnoreCase);
         }
 
         private static void TranslateUpgradeName(string __0, ref string __result)
@@ -1285,7 +1284,7 @@ namespace IXVARO.REPO
             activeUpgrades.Clear();
             foreach (var category in dictionaries)
             {
-                if (!category.Key.StartsWith("playerUpgrade", System.StringComparison.Ordinal) ||
+                if (!category.Key.StartsWith("playerUpgrade", StringComparison.Ordinal) ||
                     !category.Value.TryGetValue(player, out int level) || level <= 0) continue;
                 activeUpgrades.Add(new KeyValuePair<string, int>(category.Key, level));
                 if (!displayedUpgrades.TryGetValue(category.Key, out int previous) || level != previous)
@@ -1315,7 +1314,7 @@ namespace IXVARO.REPO
             // rebuilds clear and refill it in place.
             ___playerUpgrades = displayedUpgrades;
             // Rows are sorted by their displayed name.
-            displayRows.Sort((left, right) => string.Compare(left.Key, right.Key, System.StringComparison.Ordinal));
+            displayRows.Sort((left, right) => string.Compare(left.Key, right.Key, StringComparison.Ordinal));
 
             nameText.Clear();
             numberText.Clear();
@@ -1344,7 +1343,7 @@ namespace IXVARO.REPO
             ___textNumbers.text = numberText.ToString();
 
             // The English header is translated for Spanish locales.
-            if (string.Equals(originalUpgradeHeader, "UPGRADES", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(originalUpgradeHeader, "UPGRADES", StringComparison.OrdinalIgnoreCase))
                 ___upgradesHeader.text = IsSpanish(locale) ? "MEJORAS" : originalUpgradeHeader;
             // The header and scanline are hidden when no upgrades are shown.
             ___upgradesHeader.enabled = displayRows.Count > 0;
@@ -1384,7 +1383,7 @@ namespace IXVARO.REPO
                 EnemyRigidbody native = headEnemy
                     ? headEnemy.GetComponentInChildren<EnemyRigidbody>(true) : null;
                 if (native && native.grabForceNeeded)
-                    nativeHeadGrabForce = UnityEngine.Object.Instantiate(native.grabForceNeeded);
+                    nativeHeadGrabForce = Instantiate(native.grabForceNeeded);
             }
             if (!nativeHeadGrabForce)
             {
@@ -1401,17 +1400,17 @@ namespace IXVARO.REPO
         static AccessTools.FieldRef<StatsManager, SortedDictionary<string, Dictionary<string, int>>>
             statsDictionaries;
         static AccessTools.FieldRef<PlayerController, string> playerSteamId;
-        static System.Func<string, string> upgradeDisplayName;
+        static Func<string, string> upgradeDisplayName;
         static StatsUI displayedPanel;
         static string displayedPlayer, displayedLocale;
         static float originalUpgradeSize, originalNumberSize, displayedWidth;
         static string originalUpgradeHeader;
         static GrabForce nativeHeadGrabForce;
 
-        static readonly Photon.Realtime.RaiseEventOptions BountyRecipients =
-            new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.Others };
+        static readonly RaiseEventOptions BountyRecipients =
+            new RaiseEventOptions { Receivers = ReceiverGroup.Others };
         static readonly HashSet<string> rewardedPrefabs =
-            new HashSet<string>(System.StringComparer.Ordinal);
+            new HashSet<string>(StringComparer.Ordinal);
         readonly List<Notice> notices = new List<Notice>(NoticeLimit);
         readonly struct Notice
         {
